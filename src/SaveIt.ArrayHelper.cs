@@ -10,7 +10,7 @@ namespace SaveIt
 {
     public static class ArrayHelper
     {
-        public static Array Dimensionalize(Array source, Array destination, int rank, ref int offset, List<int> index)
+        public static Array Dimensionalize(Array source, Array destination, int rank, ref int offset, List<int> index = null)
         {
             if (index == null)
             {
@@ -69,7 +69,7 @@ namespace SaveIt
         /// <summary>
         ///     Flattens the specified multi dimension Array.
         /// </summary>
-        public static List<object> FlattenMulti(Array source, List<object> destination, int rank, List<int> index)
+        public static List<object> FlattenMulti(Array source, List<object> destination = null, int rank = 0, List<int> index = null)
         {
             if (index == null)
             {

@@ -1,5 +1,5 @@
 using System.IO;
-using SaveIt.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace SaveIt.TableSerializer
 {

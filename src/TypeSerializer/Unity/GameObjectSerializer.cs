@@ -73,7 +73,7 @@ namespace SaveIt.TypeSerializer.Unity
 				}
 			}
 
-			var components = go.GetComponents<Component>();
+			var components = go.GetComponents<UnityEngine.Component>();
 			// index counts only the components actually saved, so the keys Component.0 to
 			// Component.N-1 stay contiguous when null or ignored entries are skipped.
 			var index = 0;
@@ -197,14 +197,14 @@ namespace SaveIt.TypeSerializer.Unity
 			}
 
 			var componentCount = context.Load<int>("[ComponentCount]");
-			var components = new List<Component>();
+			var components = new List<UnityEngine.Component>();
 			// The first pass finds or adds every component and the second loads their values, so
 			// every component exists before any saved value is applied.
 			for (var i = 0; i < componentCount; i++)
 			{
 				var componentTypeString = context.Load<string>("[Component." + i + ".Type]");
 
-				Component component = null;
+				UnityEngine.Component component = null;
 
 				// The '$' prefix marks a type that was saved by name.
 				if (componentTypeString[0] == '$')
@@ -260,12 +260,12 @@ namespace SaveIt.TypeSerializer.Unity
 			// A component is kept when its saved type is found on the object. Everything else is
 			// destroyed unless its type is in ComponentsToIgnore.
 			var componentCount = context.Load<int>("[ComponentCount]");
-			var components = new List<Component>();
+			var components = new List<UnityEngine.Component>();
 			for (var i = 0; i < componentCount; i++)
 			{
 				var componentTypeString = context.Load<string>("[Component." + i + ".Type]");
 
-				Component component = null;
+				UnityEngine.Component component = null;
 
 				if (componentTypeString[0] == '$')
 				{
@@ -281,7 +281,7 @@ namespace SaveIt.TypeSerializer.Unity
 					components.Add(component);
 				}
 			}
-			var thisComponents = instance.GetComponents<Component>();
+			var thisComponents = instance.GetComponents<UnityEngine.Component>();
 			// Except compares by reference.
 			var componentsToRemove = thisComponents.Except(components)
 				.Where(c => saveable == null || !saveable.ComponentsToIgnore.Contains(c.GetType())).ToArray();
