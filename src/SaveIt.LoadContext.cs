@@ -577,7 +577,9 @@ namespace SaveIt
                 try
                 {
                     bool res = true;
-                    m.Invoke(CurrentInstance, new Object[] { this, res });
+                    Object[] parameters = new Object[] { this, res };
+                    m.Invoke(CurrentInstance, parameters);
+                    res = (bool)parameters[1];
                     return !(res);
                 }
                 catch (TargetInvocationException ex)

@@ -18,6 +18,8 @@ namespace SaveIt.TableSerializer {
         }
 
         public override SerializableTable Deserialize() {
+            if (WWW == null)
+                WWW = new WWW(url);
             return DeserializeStream(new MemoryStream(WWW.bytes));
         }
     }

@@ -5,7 +5,7 @@ namespace SaveIt.TypeSerializer {
         #region ITypeSerializer implementation
 
         public virtual bool IsUsable(Type type) {
-            return type == typeof(Type);
+            return typeof(Type).IsAssignableFrom(type);
         }
 
         public virtual void Serialize(object what, SaveContext context) {
