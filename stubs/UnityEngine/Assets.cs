@@ -62,11 +62,14 @@ namespace UnityEngine
     {
         private readonly List<Color[]> mipLevels = new List<Color[]>();
 
+        private readonly int textureWidth, textureHeight;
+        private readonly TextureFormat textureFormat;
+
         public Texture2D(int width, int height, TextureFormat format, bool mipmap)
         {
-            this.width = width;
-            this.height = height;
-            this.format = format;
+            textureWidth = width;
+            textureHeight = height;
+            textureFormat = format;
             for (int w = width, h = height; ; w = Math.Max(1, w / 2), h = Math.Max(1, h / 2))
             {
                 mipLevels.Add(new Color[w * h]);
@@ -75,9 +78,9 @@ namespace UnityEngine
             }
         }
 
-        public int width { get; private set; }
-        public int height { get; private set; }
-        public TextureFormat format { get; private set; }
+        public int width { get { return textureWidth; } }
+        public int height { get { return textureHeight; } }
+        public TextureFormat format { get { return textureFormat; } }
 
         public int mipmapCount
         {
@@ -103,7 +106,12 @@ namespace UnityEngine
     {
         public float speed = 1;
 
-        public AnimationClip clip { get; internal set; }
+        internal AnimationClip stateClip;
+
+        public AnimationClip clip
+        {
+            get { return stateClip; }
+        }
     }
 
     public class Animation : Behaviour, IEnumerable
@@ -112,7 +120,7 @@ namespace UnityEngine
 
         public void AddClip(AnimationClip clip, string newName)
         {
-            states[newName] = new AnimationState { clip = clip };
+            states[newName] = new AnimationState { stateClip = clip };
         }
 
         public AnimationState this[string name]
@@ -130,11 +138,16 @@ namespace UnityEngine
     {
         public float volume = 1;
 
-        public bool isPlaying { get; private set; }
+        private bool playing;
+
+        public bool isPlaying
+        {
+            get { return playing; }
+        }
 
         public void Play()
         {
-            isPlaying = true;
+            playing = true;
         }
     }
 

@@ -123,10 +123,15 @@ namespace UnityEngine
         private WWW(HttpRequestMessage request)
         {
             using (HttpResponseMessage response = client.Send(request))
-                bytes = response.Content.ReadAsByteArrayAsync().Result;
+                body = response.Content.ReadAsByteArrayAsync().Result;
         }
 
-        public byte[] bytes { get; private set; }
+        private readonly byte[] body;
+
+        public byte[] bytes
+        {
+            get { return body; }
+        }
     }
 
     public static class Resources

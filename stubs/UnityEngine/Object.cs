@@ -13,7 +13,7 @@ namespace UnityEngine
         internal static List<GameObject> liveObjects = new List<GameObject>();
         internal bool destroyed;
 
-        public virtual string name { get; set; }
+        public virtual string name { get; set; } = string.Empty;
 
         public override string ToString()
         {
@@ -75,11 +75,9 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj)
         {
             obj.destroyed = true;
-            GameObject go = obj as GameObject;
-            Component component = obj as Component;
-            if (component != null)
+            if (obj is Component component)
                 component.gameObject.components.Remove(component);
-            if (go == null)
+            if (!(obj is GameObject go))
                 return;
             foreach (Transform child in go.transform.children.ToList())
                 DestroyImmediate(child.gameObject);

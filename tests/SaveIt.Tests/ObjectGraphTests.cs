@@ -39,6 +39,24 @@ namespace SaveIt.Tests
         public void SetSecret(string value) { secret = value; }
     }
 
+    /// <summary>Keeps a saved table in memory.</summary>
+    public class Capture : ITableSerializer
+    {
+        public SerializableTable Table;
+        public SerializableTable Deserialize() { return Table; }
+        public void Serialize(SerializableTable table) { Table = table; }
+
+        /// <summary>Saves through a new context and returns a context that loads what it saved.</summary>
+        public static LoadContext RoundTrip(Action<SaveContext> save, ResourceEntry[] entries = null)
+        {
+            Capture capture = new Capture();
+            SaveContext context = new SaveContext(capture, entries);
+            save(context);
+            context.Flush();
+            return new LoadContext(capture, entries);
+        }
+    }
+
     public class ObjectGraphTests
     {
         private static LoadContext RoundTrip(Action<SaveContext> save, string path = "graph.saveIt")
@@ -173,13 +191,6 @@ namespace SaveIt.Tests
         {
             var error = Assert.Throws<SaveItInvalidOperationException>(() => RoundTrip(save => save.Save(1, "one")).Load<int>("two"));
             Assert.Equal("Property with name 'two' was not found.", error.Message);
-        }
-
-        private class Capture : ITableSerializer
-        {
-            public SerializableTable Table;
-            public SerializableTable Deserialize() { return Table; }
-            public void Serialize(SerializableTable table) { Table = table; }
         }
 
         [Fact]

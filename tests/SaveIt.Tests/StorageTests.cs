@@ -50,26 +50,10 @@ namespace SaveIt.Tests
 
     public class StorageTests
     {
-        private class Capture : ITableSerializer
-        {
-            public SerializableTable Table;
-            public SerializableTable Deserialize() { return Table; }
-            public void Serialize(SerializableTable table) { Table = table; }
-        }
-
-        private static LoadContext RoundTrip(Action<SaveContext> save)
-        {
-            Capture capture = new Capture();
-            SaveContext context = new SaveContext(capture);
-            save(context);
-            context.Flush();
-            return new LoadContext(capture);
-        }
-
         [Fact]
         public void TypeValuesRoundTrip()
         {
-            Holder loaded = RoundTrip(c => c.Save(new Holder { Types = new List<Type> { typeof(Camera), typeof(Holder) }, One = typeof(string) }, "h")).Load<Holder>("h");
+            Holder loaded = Capture.RoundTrip(c => c.Save(new Holder { Types = new List<Type> { typeof(Camera), typeof(Holder) }, One = typeof(string) }, "h")).Load<Holder>("h");
             Assert.Equal(new List<Type> { typeof(Camera), typeof(Holder) }, loaded.Types);
             Assert.Equal(typeof(string), loaded.One);
         }
@@ -77,7 +61,7 @@ namespace SaveIt.Tests
         [Fact]
         public void OwnSaveAndLoadMethodsRun()
         {
-            Custom loaded = RoundTrip(c => c.Save(new Custom("kept") { Value = "saved" }, "c")).Load<Custom>("c");
+            Custom loaded = Capture.RoundTrip(c => c.Save(new Custom("kept") { Value = "saved" }, "c")).Load<Custom>("c");
             Assert.Equal("kept", loaded.Extra);
             Assert.Equal("set by Load", loaded.Value);
 

@@ -54,12 +54,8 @@ namespace SaveIt.TypeSerializer.Unity
 			// that prefab when no scene object carries the saved ID.
 			if (saveable != null && saveable.Prefab != null)
 			{
-				var prefabEntry =
-					context.ResourceEntries.FirstOrDefault(
-						entry =>
-						entry.Name == saveable.Prefab.name && entry.TypeName == typeof(GameObject).FullName);
-
-				context.Save(prefabEntry.Name, "[PrefabPath]");
+				// A matching resource entry has the prefab's name, so the name serves both ways.
+				context.Save(saveable.Prefab.name, "[PrefabPath]");
 			}
 			// Only child names are stored, not the children. CleanChildren tests the same
 			// condition on load, so both sides must agree or the child keys will be missing.

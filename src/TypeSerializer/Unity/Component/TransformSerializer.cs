@@ -49,15 +49,15 @@ namespace SaveIt.TypeSerializer.Unity.Component {
                 bool canSerializeLocalRotation = CanSerializeMember("localRotation", forbiddenMembers);
                 bool canSerializeLocalScale = CanSerializeMember("localScale", forbiddenMembers);
 
-                Vector3 localPosition = context.Load<Vector3>("[localPosition]");
+                Vector3 localPosition = instance.localPosition;
                 if(canSerializeLocalPosition) {
                     localPosition = context.Load<Vector3>("[localPosition]");
                 }
-                Quaternion localRotation = context.Load<Quaternion>("[localRotation]");
+                Quaternion localRotation = instance.localRotation;
                 if(canSerializeLocalRotation) {
                     localRotation = context.Load<Quaternion>("[localRotation]");
                 }
-                Vector3 localScale = context.Load<Vector3>("[localScale]");
+                Vector3 localScale = instance.localScale;
                 if(canSerializeLocalScale) {
                     localScale = context.Load<Vector3>("[localScale]");
                 }

@@ -98,7 +98,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 		{
 			// Material has no parameterless constructor, so the shader member is loaded first to
 			// build it. Shaders themselves resolve only through resource entries.
-			var shader = context.Load<Shader>("[member:shader]");
+			var shader = context.Load<Shader>("member:shader");
 			var material = new Material(shader);
 			return material;
 		}

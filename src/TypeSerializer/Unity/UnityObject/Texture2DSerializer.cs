@@ -17,7 +17,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 		/// <returns>true if this serializer type can support the specified type, else false.</returns>
 		public override bool IsUsable(Type type)
 		{
-			return type.IsSubclassOf(typeof(Texture2D));
+			return type == typeof(Texture2D) || type.IsSubclassOf(typeof(Texture2D));
 		}
 
 		/// <summary>
