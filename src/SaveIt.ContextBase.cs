@@ -92,6 +92,14 @@ namespace SaveIt
 
             this.tableSerializer = tableSerializer;
 
+            // A context made without entries takes those of the open level's SaveItComponent.
+            if (resourceEntries == null)
+            {
+                var component = (SaveItComponent) UnityEngine.Object.FindObjectOfType(typeof (SaveItComponent));
+                if (component != null)
+                    resourceEntries = component.ResourceEntries;
+            }
+
             ResourceEntries = resourceEntries ?? new ResourceEntry[0];
 
             serializers = new List<ITypeSerializer>(TypeSerializers);

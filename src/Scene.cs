@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace SaveIt
@@ -17,7 +18,21 @@ namespace SaveIt
         /// </summary>
         public Scene()
         {
-            
+            // The GameObjects of the open level that carry a Saveable, each with all its
+            // descendants when its SaveChildren is set, each once.
+            var found = new List<GameObject>();
+            foreach (Saveable saveable in UnityEngine.Object.FindObjectsOfType(typeof(Saveable)))
+                Collect(saveable.gameObject, saveable.SaveChildren, found);
+            gameObjects = found.ToArray();
+        }
+
+        private static void Collect(GameObject gameObject, bool withChildren, List<GameObject> found)
+        {
+            if (!found.Contains(gameObject))
+                found.Add(gameObject);
+            if (withChildren)
+                for (int i = 0; i < gameObject.transform.childCount; i++)
+                    Collect(gameObject.transform.GetChild(i).gameObject, true, found);
         }
 
         /// <summary>
