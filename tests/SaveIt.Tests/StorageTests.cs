@@ -116,13 +116,13 @@ namespace SaveIt.Tests
         public void SmartPicksFileOrPlayerPrefs()
         {
             System.IO.File.Delete("smart.saveIt");
-            new Smart("smart").Serialize(RoundTripTable());
+            new Smart("smart").Serialize(EmptyTable());
             Assert.True(System.IO.File.Exists("smart.saveIt"));
 
             Application.isWebPlayer = true;
             try
             {
-                new Smart("folder/webslot").Serialize(RoundTripTable());
+                new Smart("folder/webslot").Serialize(EmptyTable());
                 Assert.NotEqual(string.Empty, UnityEngine.PlayerPrefs.GetString("webslot"));
                 Assert.False(System.IO.File.Exists("folder/webslot.saveIt"));
             }
@@ -132,7 +132,7 @@ namespace SaveIt.Tests
             }
         }
 
-        private static SerializableTable RoundTripTable()
+        private static SerializableTable EmptyTable()
         {
             return new SerializableTable { Content = new[] { new SerializableObject() } };
         }
