@@ -329,11 +329,12 @@ namespace SaveIt
             else
             {
                 // Not re-serialized while the entry is still on the stack, i.e. while it is itself
-                // being written, which would loop. The replacement keeps the old id so existing
-                // references stay valid.
+                // being written, which would loop. The replacement keeps the old id and referrers
+                // so existing references stay valid.
                 if (allowReferenceOverwrite && !objectStack.Contains(existingTableEntry))
                 {
                     SerializableObject serializableObject2 = new SerializableObject(CreateTypeName(what), existingTableEntry.SerializableObject.Id);
+                    serializableObject2.ReferencedBy = existingTableEntry.SerializableObject.ReferencedBy;
                     newTableEntry = new TableEntry(what, serializableObject2);
                     objectTable.Remove(existingTableEntry);
                     objectTable.Add(newTableEntry);
@@ -392,8 +393,8 @@ namespace SaveIt
                     if (oldTableEntry.SerializableObject.ReferencedBy.Count == 0)
                     {
                         // newProperty is null when called during deletion. A target set to the
-                        // same id again is kept.
-                        if (newProperty == null || ((int)oldProperty.Value != (int)newProperty.Value))
+                        // same id again is kept; a null or plain new value drops it.
+                        if (newProperty == null || newProperty.TypeName != oldProperty.TypeName || !oldProperty.Value.Equals(newProperty.Value))
                             OnDeleteTableEntry(oldTableEntry);
                     }
                 }

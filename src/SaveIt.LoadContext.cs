@@ -494,23 +494,27 @@ namespace SaveIt
             var type = CreateType(target.SerializableObject.TypeName);
 
             objectStack.Push(target);
-
-            if (instance != null)
+            try
             {
-                CurrentInstance = instance;
-            }
-            if (CurrentInstance == null && IsDeferredType(type))
-            {
-                throw new SaveItInvalidOperationException(type.FullName + " has been marked as deferred loading type, you need to create the instance manually and then use the Fill or WaitForLoad methods.");
-            }
+                if (instance != null)
+                {
+                    CurrentInstance = instance;
+                }
+                if (CurrentInstance == null && IsDeferredType(type))
+                {
+                    throw new SaveItInvalidOperationException(type.FullName + " has been marked as deferred loading type, you need to create the instance manually and then use the Fill or WaitForLoad methods.");
+                }
 
-            var ser = serializers.FirstOrDefault(s => s.IsUsable(type));
-            if (ser != null)
-            {
-                ser.Deserialize(type, this);
+                var ser = serializers.FirstOrDefault(s => s.IsUsable(type));
+                if (ser != null)
+                {
+                    ser.Deserialize(type, this);
+                }
             }
-
-            objectStack.Pop();
+            finally
+            {
+                objectStack.Pop();
+            }
 
             FireLoadCompleted(target.Object);
             return target.Object;

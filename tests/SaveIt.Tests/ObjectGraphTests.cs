@@ -204,6 +204,35 @@ namespace SaveIt.Tests
 
             Assert.Equal(2, capture.Table.Content.Length);
             Assert.Equal("new", new LoadContext(capture).Load<Node>("node").Name);
+
+            context.Save<Node>(null, "node");
+            context.Flush();
+            Assert.Single(capture.Table.Content);
+            Assert.Null(new LoadContext(capture).Load<Node>("node"));
+        }
+
+        private class OverwritingSaveContext : SaveContext
+        {
+            public OverwritingSaveContext(ITableSerializer tableSerializer) : base(tableSerializer)
+            {
+                allowReferenceOverwrite = true;
+            }
+        }
+
+        [Fact]
+        public void OverwrittenEntryKeepsItsOtherReferrers()
+        {
+            Capture capture = new Capture();
+            Node shared = new Node { Name = "shared" };
+            SaveContext context = new OverwritingSaveContext(capture);
+            context.Save(shared, "shared");
+            context.Save(new Node { Name = "owner", Next = shared }, "owner");
+            shared.Name = "renamed";
+            context.Save(shared, "shared");
+            context.Save<Node>(null, "shared");
+            context.Flush();
+
+            Assert.Equal("renamed", new LoadContext(capture).Load<Node>("owner").Next.Name);
         }
     }
 }
