@@ -94,10 +94,10 @@ namespace SaveIt.TableSerializer
             BinaryReader reader = new BinaryReader(stream);
 
             // Reading the header overwrites version and useCompression with the values from the
-            // data, so the branch below follows the data.
-            ReadHeader(reader);
+            // data and tells whether the data is encrypted, so the branch below follows the data.
+            bool encrypted = ReadHeader(reader);
 
-            if (useCompression || !string.IsNullOrEmpty(password))
+            if (useCompression || encrypted)
             {
                 ZipInputStream zipStream = new ZipInputStream(stream);
 
@@ -139,7 +139,7 @@ namespace SaveIt.TableSerializer
         /// Header layout: "SVIT" as 4 chars, int32 version, bool compressed, bool encrypted. With
         /// the default UTF-8 encoding this is 4 + 4 + 1 + 1 = 10 bytes.
         /// </summary>
-        private void ReadHeader(BinaryReader reader)
+        private bool ReadHeader(BinaryReader reader)
         {
             char[] fourcc = reader.ReadChars(4);
             if (new string(fourcc) != BinaryTableSerializer.FOURCC)
@@ -153,6 +153,7 @@ namespace SaveIt.TableSerializer
             bool encrypted = reader.ReadBoolean();
             if (encrypted && string.IsNullOrEmpty(password))
                 throw new SaveItInvalidDataException("Data is encrypted but no password was provided.");
+            return encrypted;
         }
 
         private void WriteHeader(BinaryWriter writer)

@@ -32,7 +32,7 @@ namespace SaveIt.TableSerializer
             SerializeStream(table, stream);
 
             // PlayerPrefs holds strings only, so the binary data is Base64 encoded.
-            string result = Convert.ToBase64String(stream.GetBuffer());
+            string result = Convert.ToBase64String(stream.GetBuffer(), 0, (int)stream.Length);
 
             UnityEngine.PlayerPrefs.SetString(name, result);
             // Writes the preferences to storage now instead of waiting for application exit.

@@ -14,7 +14,7 @@ namespace SaveIt.TableSerializer {
             MemoryStream serializedStream = new MemoryStream();
             SerializeStream(table, serializedStream);
             serializedStream.Position = 0;
-            WWW = new WWW(url, serializedStream.GetBuffer());
+            WWW = new WWW(url, serializedStream.ToArray());
         }
 
         public override SerializableTable Deserialize() {
