@@ -45,6 +45,16 @@ namespace SaveIt.TypeSerializer {
                         var tempValue = pi2.GetValue(rawValues [i], null);
                         list.Add(tempKey, tempValue );
                     }
+                } else {
+                    // Sets, queues, stacks and other collections take the elements through their own
+                    // add method. A stack enumerates from its top, so it is pushed from the last one.
+                    Type collection = type.GetInterface("ICollection`1");
+                    MethodInfo add = collection != null ? collection.GetMethod("Add") : (type.GetMethod("Enqueue") ?? type.GetMethod("Push"));
+                    if (add != null) {
+                        for (int i = 0; i < count; i++) {
+                            add.Invoke(instance, new object[] { rawValues[add.Name == "Push" ? count - 1 - i : i] });
+                        }
+                    }
                 }
             };
 

@@ -96,6 +96,11 @@ namespace UnityEngine
         {
             colors.CopyTo(mipLevels[miplevel], 0);
         }
+
+        /// <summary>The engine uploads the pixels to the GPU; there is none here, so the set pixels stand.</summary>
+        public void Apply(bool updateMipmaps)
+        {
+        }
     }
 
     public class AnimationClip : Object

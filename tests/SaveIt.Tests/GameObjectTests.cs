@@ -245,6 +245,13 @@ namespace SaveIt.Tests
             Mesh mesh = new Mesh { name = "Rock" };
             ResourceEntry[] entries = { new ResourceEntry { Name = "Rock", TypeName = "UnityEngine.Mesh", Resource = mesh } };
             Assert.Same(mesh, Capture.RoundTrip(c => c.Save(mesh, "mesh"), entries).Load<Mesh>("mesh"));
+
+            // An entry found by its object, under another name, and a built-in primitive's '$' entry.
+            entries[0].Name = "Boulder";
+            Assert.Same(mesh, Capture.RoundTrip(c => c.Save(mesh, "mesh"), entries).Load<Mesh>("mesh"));
+            Mesh cube = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
+            entries[0] = new ResourceEntry { Name = "$Cube", TypeName = "UnityEngine.Mesh", Resource = mesh };
+            Assert.Same(mesh, Capture.RoundTrip(c => c.Save(cube, "mesh"), entries).Load<Mesh>("mesh"));
         }
 
         [Fact]

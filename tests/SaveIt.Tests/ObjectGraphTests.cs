@@ -34,6 +34,9 @@ namespace SaveIt.Tests
         public List<Node> Friends;
         public Dictionary<string, int> Scores;
         public Node Favourite;
+        public HashSet<string> Tags;
+        public Queue<int> Moves;
+        public Stack<string> Path;
 
         public string Secret { get { return secret; } }
         public void SetSecret(string value) { secret = value; }
@@ -81,7 +84,10 @@ namespace SaveIt.Tests
                 Party = new[] { shared, null, new Node { Name = "p" } },
                 Friends = new List<Node> { null, shared },
                 Scores = new Dictionary<string, int> { { "x", 1 }, { "y", 2 } },
-                Favourite = shared
+                Favourite = shared,
+                Tags = new HashSet<string> { "brave", "tall" },
+                Moves = new Queue<int>(new[] { 1, 2, 3 }),
+                Path = new Stack<string>(new[] { "bottom", "top" })
             };
             hero.SetSecret("hidden");
 
@@ -102,6 +108,9 @@ namespace SaveIt.Tests
             Assert.Same(loaded.Favourite, loaded.Friends[1]);
             Assert.Equal("b", loaded.Home.Next.Name);
             Assert.Same(loaded.Home, loaded.Home.Next.Next);
+            Assert.Equal(hero.Tags, loaded.Tags);
+            Assert.Equal(hero.Moves, loaded.Moves);
+            Assert.Equal(hero.Path, loaded.Path);
         }
     
 

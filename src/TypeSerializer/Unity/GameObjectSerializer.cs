@@ -283,9 +283,12 @@ namespace SaveIt.TypeSerializer.Unity
 				.Where(c => saveable == null || !saveable.ComponentsToIgnore.Contains(c.GetType())).ToArray();
 
 			// Under Unity's overloaded ==, destroyed components compare equal to null, which is
-			// what ends this loop.
-			while (componentsToRemove.Any(c => c != null))
+			// what ends this loop. A pass that destroys none ends it too, as when a kept component
+			// requires one of them.
+			var left = -1;
+			while (componentsToRemove.Any(c => c != null) && componentsToRemove.Count(c => c != null) != left)
 			{
+				left = componentsToRemove.Count(c => c != null);
 				foreach (var t in componentsToRemove)
 				{
 					if (saveable != null && saveable.ComponentsToIgnore.Contains(t.GetType()))

@@ -79,6 +79,8 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 					var pixels = context.Load<Color[]>();
 					texture.SetPixels(pixels, i);
 				}
+				// Uploads the levels as loaded; recomputing the mipmaps would replace the saved ones.
+				texture.Apply(false);
 				return texture;
 			}
 			throw new SaveItInvalidDataException("Invalid Texture type.");

@@ -138,9 +138,9 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 				return true;
 			}
 
-			// The cleaned name is stored, which TryLoadInstanceFromSaveItComponent matches
+			// The entry's name is stored, which TryLoadInstanceFromSaveItComponent matches
 			// together with the type.
-			context.Save(resourceName, "[SaveItName]");
+			context.Save(objectEntry.Name, "[SaveItName]");
 			return true;
 		}
 
@@ -203,7 +203,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 				return false;
 			}
 
-			return false;
+			return true;
 		}
 
 		/// <summary>
