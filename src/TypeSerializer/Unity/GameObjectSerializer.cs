@@ -285,10 +285,11 @@ namespace SaveIt.TypeSerializer.Unity
 			// Under Unity's overloaded ==, destroyed components compare equal to null, which is
 			// what ends this loop. A pass that destroys none ends it too, as when a kept component
 			// requires one of them.
-			var left = -1;
-			while (componentsToRemove.Any(c => c != null) && componentsToRemove.Count(c => c != null) != left)
+			var left = componentsToRemove.Count(c => c != null);
+			var before = -1;
+			while (left > 0 && left != before)
 			{
-				left = componentsToRemove.Count(c => c != null);
+				before = left;
 				foreach (var t in componentsToRemove)
 				{
 					if (saveable != null && saveable.ComponentsToIgnore.Contains(t.GetType()))
@@ -297,6 +298,7 @@ namespace SaveIt.TypeSerializer.Unity
 					}
 					UnityEngine.Object.DestroyImmediate(t);
 				}
+				left = componentsToRemove.Count(c => c != null);
 			}
 		}
 
